@@ -10,6 +10,6 @@ static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // Per-monitor DPI awareness (V2) is declared in app.manifest, as .NET Framework 4.8 has no call for it.
     }
 }

@@ -85,7 +85,7 @@ sealed class MainForm : Form
         var file = new ToolStripMenuItem("&File");
         file.DropDownItems.Add(Item("&Read card now", Keys.Control | Keys.R, () => app.ReadAsync(null)));
         file.DropDownItems.Add(Item("&Open cards folder", Keys.Control | Keys.O, () => Platform.ShowInExplorer(app.CardsFolder)));
-        file.DropDownItems.Add(Item("&Settings…", Keys.Control | Keys.OemComma, app.EditSettings));
+        file.DropDownItems.Add(Item("&Settings…", Keys.Control | Keys.Oemcomma, app.EditSettings));
         file.DropDownItems.Add(new ToolStripSeparator());
         file.DropDownItems.Add(Item("E&xit", Keys.Control | Keys.Q, app.Exit));
 
@@ -112,7 +112,7 @@ sealed class MainForm : Form
         var item = new ToolStripMenuItem(text) { ShortcutKeys = keys };
         // Only this shortcut gets a custom display string; every other item shows the text
         // WinForms derives from ShortcutKeys.
-        if (keys == (Keys.Control | Keys.OemComma)) item.ShortcutKeyDisplayString = "Ctrl+,";
+        if (keys == (Keys.Control | Keys.Oemcomma)) item.ShortcutKeyDisplayString = "Ctrl+,";
         item.Click += (_, _) => action();
         return item;
     }
@@ -266,7 +266,7 @@ sealed class MainForm : Form
         progress.Visible = true;
         // p is a fraction: 0.456 becomes 45, and values below 0 or above 1 are clamped to 0 and
         // 100.
-        progress.Value = Math.Clamp((int)(p * 100), 0, 100);
+        progress.Value = Math.Max(0, Math.Min(100, (int)(p * 100)));
         Say($"Reading card… {progress.Value}%", "Keep the card in the reader until the reading finishes (about 20 seconds).");
     }
 
@@ -279,8 +279,8 @@ sealed class MainForm : Form
         // Any UploadState not named here falls to the last arm.
         string sent = r.Upload switch
         {
-            UploadState.Uploaded => "Sent to your HGV account. Open app.cardportal.example › Driver Card to apply it.",
-            UploadState.Duplicate => "Already in your HGV account.",
+            UploadState.Sent => "Sent to your HGV account. Open app.cardportal.example › Driver Card to apply it.",
+            UploadState.AlreadySent => "Already in your HGV account.",
             UploadState.Queued => "Saved on this PC, not sent yet. " + r.UploadMessage,
             _ => "Saved on this PC (sending is off in Settings).",
         };
@@ -292,7 +292,7 @@ sealed class MainForm : Form
                         $"{r.Card.FirstDay:d MMM yyyy} – {r.Card.LastDay:d MMM yyyy} · {Path.GetFileName(r.Path)}";
         // The web button appears only when the file is in the account, whether just sent or
         // already there.
-        openWeb.Visible = r.Upload is UploadState.Uploaded or UploadState.Duplicate;
+        openWeb.Visible = r.Upload is UploadState.Sent or UploadState.AlreadySent;
         showFile.Visible = true;
     }
 

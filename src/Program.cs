@@ -39,9 +39,9 @@ static class Platform
             // CreateSubKey opens the key writable if it exists and creates it otherwise, so both
             // branches have a key to work on.
             using var key = Registry.CurrentUser.CreateSubKey(RunKey)!;
-            // If ProcessPath is null, the entry is deleted even when on is true. The path is
-            // quoted so spaces survive, and --background is the flag Main looks for.
-            if (on && Environment.ProcessPath is string path)
+            // If the program's path is unknown, the entry is deleted even when on is true. The path
+            // is quoted so spaces survive, and --background is the flag Main looks for.
+            if (on && System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName is string path)
                 key.SetValue(RunValue, "\"" + path + "\" --background");
             else
                 key.DeleteValue(RunValue, throwOnMissingValue: false);

@@ -198,7 +198,7 @@ sealed class ReaderApp : ApplicationContext
         {
             reading = false;
             // Clears the in-use mark on the reader list whether the read worked or not.
-            form.ShowReaders(watcher.Slots, inUse: false);
+            form.ShowReaders(watcher.Slots, reading: false);
         }
     }
 
@@ -276,7 +276,7 @@ sealed class ReaderApp : ApplicationContext
             // The email the server returns replaces the saved one.
             settings.AccountEmail = account.Email;
             settings.Save(folders);
-            form.ShowAccount(account.Email, signedIn: true);
+            form.ShowAccount(account.Email, isSignedIn: true);
         }
         catch (NotSignedInException) { SignedOut(); }
         catch (Exception e) when (e is OfflineException or ServerException)
@@ -299,7 +299,7 @@ sealed class ReaderApp : ApplicationContext
         tokens.Token = token;
         settings.AccountEmail = account.Email;
         settings.Save(folders);
-        form.ShowAccount(account.Email, signedIn: true);
+        form.ShowAccount(account.Email, isSignedIn: true);
         // Files queued while signed out are sent with the new token.
         _ = FlushAsync();
     }
@@ -320,7 +320,7 @@ sealed class ReaderApp : ApplicationContext
         tokens.Token = null;
         settings.AccountEmail = null;
         settings.Save(folders);
-        form.ShowAccount(null, signedIn: false);
+        form.ShowAccount(null, isSignedIn: false);
     }
 
     // ----------------------------------------------------------- preferences

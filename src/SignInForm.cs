@@ -88,7 +88,7 @@ sealed class SignInForm : Form
     {
         var address = email.Text.Trim();
         // Only the presence of an at sign is checked here.
-        if (!address.Contains('@'))
+        if (!address.Contains("@"))
         {
             Problem("Type your email address.");
             return;
