@@ -33,10 +33,13 @@ class Handler(BaseHTTPRequestHandler):
     def body(self):
         return self.rfile.read(int(self.headers.get("Content-Length") or 0))
 
-    def account(self):
+    def token(self):
         auth = self.headers.get("Authorization") or ""
+        return auth[len("Bearer "):] if auth.startswith("Bearer ") else None
+
+    def account(self):
         with lock:
-            return sessions.get(auth[len("Bearer "):]) if auth.startswith("Bearer ") else None
+            return sessions.get(self.token())
 
     def do_GET(self):
         if self.path != "/v1/me":
@@ -72,7 +75,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.send(401, {"error": "Please sign in again."})
         if self.path == "/v1/auth/sign-out":
             with lock:
-                sessions.pop(self.headers["Authorization"][len("Bearer "):], None)
+                sessions.pop(self.token(), None)
             return self.send(200)
         digest = hashlib.sha256(data).hexdigest()
         with lock:
