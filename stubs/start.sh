@@ -1,7 +1,8 @@
 #!/bin/bash
 # Starts the program under Mono as a driver would run it, with the stand-ins: pcscd with the
 # vsmartcard-vpcd reader, the card stand-in holding stubs/sample.ddd, and the sync-server
-# stand-in, with the program's Server setting pointed at it. Uses xvfb-run when there is no display.
+# stand-in, with the program's Server setting pointed at it. Uses xvfb-run and trayer when there
+# is no display.
 #   bash stubs/start.sh [program arguments]
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -27,4 +28,7 @@ PY
 
 dotnet build src/HgvCardReader.csproj
 run=(mono src/bin/Debug/net48/HgvCardReader.exe "$@")
-if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a -s "-screen 0 1280x1024x24" "${run[@]}"; fi
+if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; exit; fi
+# Xvfb has no system tray, so trayer (a small tray at the top right) holds the tray icon.
+xvfb-run -a -s "-screen 0 1280x1024x24" \
+    bash -c 'trayer --edge top --align right --widthtype request --height 32 & exec "$@"' tray "${run[@]}"
