@@ -37,7 +37,7 @@ public class CardFileTests
     }
 
     /// <summary>Where the record of the file and type starts.</summary>
-    internal static int Find(byte[] file, int id, int type)
+    static int Find(byte[] file, int id, int type)
     {
         for (int at = 0; ; at += 5 + (file[at + 3] << 8 | file[at + 4]))
             if ((file[at] << 8 | file[at + 1]) == id && file[at + 2] == type)
