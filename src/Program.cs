@@ -81,12 +81,15 @@ static class Platform
     {
         try
         {
-            // An existing file is opened with /select so Explorer highlights it; any other path is
-            // treated as a folder and created first, so Explorer has something to open.
+            // An existing file is opened with /select so Explorer highlights it; a card file that was
+            // moved or deleted shows its folder instead, and that folder is created first, so Explorer
+            // has something to open.
             if (File.Exists(path))
                 System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\"");
             else
             {
+                if (Path.GetExtension(path).Equals(".DDD", StringComparison.OrdinalIgnoreCase))
+                    path = Path.GetDirectoryName(path);
                 Directory.CreateDirectory(path);
                 System.Diagnostics.Process.Start("explorer.exe", "\"" + path + "\"");
             }

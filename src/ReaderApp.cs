@@ -306,8 +306,10 @@ sealed class ReaderApp : ApplicationContext
 
     public async Task SignOutAsync()
     {
-        // The server is told first; SignedOut runs only once that call has finished.
-        await Api().SignOutAsync();
+        // The server is told first; SignedOut runs once that call has finished, also when the
+        // server could not be reached or refused, so the person is signed out on this PC anyway.
+        try { await Api().SignOutAsync(); }
+        catch (Exception e) when (e is OfflineException or ServerException or NotSignedInException) { }
         SignedOut();
     }
 
