@@ -22,6 +22,8 @@ cards = {}       # email -> sha256 of each card file
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def send(self, status, body=None):
         data = json.dumps(body if body is not None else {}).encode()
         self.send_response(status)
