@@ -119,7 +119,7 @@ sealed class ReaderApp : ApplicationContext
         };
 
         // A second launch asks this one to show itself rather than starting again.
-        ThreadPool.RegisterWaitForSingleObject(show, (_, _) => Ui(ShowWindow), null, -1, false);
+        ThreadPool.RegisterWaitForSingleObject(show, (_, _) => Ui(ShowWindow), null, Timeout.Infinite, false);
 
         form.ShowAccount(settings.AccountEmail, tokens.Token is not null);
         form.ShowOutbox(library.Outbox().Count);
@@ -330,8 +330,7 @@ sealed class ReaderApp : ApplicationContext
     public void EditSettings()
     {
         using var dialog = new SettingsForm(settings, signedIn: tokens.Token is not null);
-        var owner = form.Visible ? form : null;
-        var result = dialog.ShowDialog(owner);
+        var result = dialog.ShowDialog(form.Visible ? form : null);
 
         // Abort comes from the dialog's Sign out button.
         if (result == DialogResult.Abort)        // sign out from here
@@ -359,8 +358,7 @@ sealed class ReaderApp : ApplicationContext
             {
                 // This client is built on the old address because the settings already point at
                 // the new one.
-                var oldApi = new HgvApi(oldServer, () => token);
-                _ = oldApi.SignOutAsync();
+                _ = new HgvApi(oldServer, () => token).SignOutAsync();
                 SignedOut();
             }
         }
